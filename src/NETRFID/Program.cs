@@ -1,0 +1,20 @@
+using System;
+using System.Configuration;
+using System.Windows.Forms;
+
+namespace NETRFID
+{
+    static class Program
+    {
+        /// <summary>
+        /// 应用程序的主入口点。
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new FormMain(int.Parse(ConfigurationManager.AppSettings["Port"])));
+        }
+    }
+}
