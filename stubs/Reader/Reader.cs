@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 
-namespace Reader
+namespace RfidReader
 {
     public class Reader
     {
