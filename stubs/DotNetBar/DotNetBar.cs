@@ -52,8 +52,7 @@ namespace DevComponents.DotNetBar
             m_menu.Items.Clear();
             foreach (BaseItem item in m_subItems)
             {
-                BaseItem subItem = item;
-                m_menu.Items.Add(subItem.Text, null, delegate { subItem.PerformClick(); });
+                m_menu.Items.Add(item.Text, null, delegate { item.PerformClick(); });
             }
             m_menu.Show(this, 0, this.Height);
         }
