@@ -31,6 +31,7 @@ namespace NETRFID.Tests
                 Application.Run(Form);
             });
             m_uiThread.SetApartmentState(ApartmentState.STA);
+            m_uiThread.IsBackground = true;
             m_uiThread.Start();
             Assert.True(loaded.WaitOne(20000));
         }
@@ -82,7 +83,7 @@ namespace NETRFID.Tests
         public void Dispose()
         {
             Form.Invoke(new MethodInvoker(Form.Close));
-            m_uiThread.Join();
+            m_uiThread.Join(5000); //Mono 偶尔在窗口关闭后仍不退出消息循环，界面线程为后台线程，不再等它
         }
     }
 }
