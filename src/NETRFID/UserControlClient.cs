@@ -595,7 +595,7 @@ namespace NETRFID
 
                 nData = 0;
                 Thread.Sleep(50);
-                for (int i = 0; i < 100 && m_bRunning; i++)
+                for (int i = 0; i < 100; i++) //停止读卡时也读完本次应答
                 {
                     int n = Math.Min(m_tcpClient.Available, bufData.Length - nData);
                     if (n > 0)
@@ -635,7 +635,7 @@ namespace NETRFID
                     Print(sendBuf, 0, 4);
 
                     Thread.Sleep(50);
-                    for (int i = 0; i < 200 && m_bRunning; i++)
+                    for (int i = 0; i < 200; i++) //停止读卡时也读完本次应答，免得残留数据扰乱地址、衰减值的读写
                     { 
                         int n = Math.Min(m_tcpClient.Available, bufData.Length - nData);
                         if (n > 0)
@@ -703,11 +703,14 @@ namespace NETRFID
                 }
             }
 
-            m_tcpClient.Client.Close();
             Console.WriteLine(" stop... " + DateTime.Now.ToString());
-            if (OnOffline!=null)
+            if (m_bRunning) //读卡出错才断开；用户停止读卡时保留连接，仍可读取、设置地址和衰减值
             {
-                OnOffline(ip);
+                m_tcpClient.Client.Close();
+                if (OnOffline!=null)
+                {
+                    OnOffline(ip);
+                }
             }
         }
 

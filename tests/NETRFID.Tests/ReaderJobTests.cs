@@ -112,9 +112,12 @@ namespace NETRFID.Tests
             Assert.True(MainWindow.WaitFor(() => m_window.Ui(() => table[0].电压状态 == "欠压" && table[0].最后读取时间 != lastTime)));
             Assert.Equal(2, m_window.Ui(() => table.Count));
 
-            //停止读卡：连接关闭，该页被移除
+            //停止读卡：连接保留，该页仍可读取地址
             m_window.Ui(() => checkBoxStart.Checked = false);
-            Assert.True(MainWindow.WaitFor(() => m_window.Ui(() => m_window.Tabs.TabPages.Count == 0)));
+            Thread.Sleep(300);
+            Assert.Equal(1, m_window.Ui(() => m_window.Tabs.TabPages.Count));
+            Pick("buttonItemGetAddr");
+            Assert.True(MainWindow.WaitFor(() => GetText("textBoxAddr") == "3"));
         }
 
         [Fact]
