@@ -613,8 +613,6 @@ namespace NETRFID
             catch { }
 
             string ip = m_tcpClient.Client.RemoteEndPoint.ToString();
-            string[] ipPort = ip.Split(':');
-            string tcpClientIPAddress = ipPort[0];
             Console.WriteLine(m_tcpClient.Client.RemoteEndPoint.ToString() + " start... " + DateTime.Now.ToString());
 
             byte[] authtable ={//128
