@@ -678,7 +678,6 @@ namespace NETRFID
                                                 tagData.tagID = tagID;
                                                 tagData.bVoltLow = bVoltLow;
                                                 tagData.time = DateTime.Now;
-                                                tagData.time = DateTime.Now;
                                                 list.Add(tagData);
                                             }
                                         }
